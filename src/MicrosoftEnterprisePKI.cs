@@ -1,0 +1,142 @@
+using System;
+using System.Collections.Generic;
+using IXVEVO.HPCM.Contract;
+using IXVEVO.HPCM.Contract.Exception;
+using log4net;
+
+namespace HPCMMicrosoftPKI
+{
+    /// <summary>
+    /// Enterprise provider: enrolls against an enterprise CA and requires a certificate template
+    /// name in addition to the CA server and CA name.
+    /// </summary>
+    public class MicrosoftEnterprisePKI : IPkiProvider, IPkiProviderInfo
+    {
+        private ILog Logger;
+        private MicrosoftPKICertificateBase objMicrosoftPKICertificateBase;
+        private const string CertificateAuthorityServer = "CertificateAuthorityServer";
+        private const string CertificateAuthorityName = "CertificateAuthorityName";
+        private const string ProviderName = "MSEnterprise";
+        private const string TemplateName = "TemplateName";
+
+        /// <summary>
+        /// Initializes MicrosoftEnterprisePKI object.
+        /// </summary>
+        public MicrosoftEnterprisePKI()
+        {
+            // One base instance per provider; the base keeps request state in fields, so
+            // concurrent Enroll calls on one provider share it.
+            objMicrosoftPKICertificateBase = new MicrosoftPKICertificateBase();
+        }
+
+        #region IPKIProviderInfo implementation
+
+        /// <summary>
+        /// Represents the list of extended parameters required for enrollment and status check operation
+        /// </summary>
+        public List<PkiExtendedParamters> ExtendedParameters
+        {
+            get
+            {
+                // TemplateName is listed because the base rejects enterprise enrollment without
+                // it; the names must match the keys the base reads.
+                return new List<PkiExtendedParamters>
+                {
+                    new PkiExtendedParamters {Name = CertificateAuthorityServer, PkiParamterDataType = PkiParamDataType.String},
+                    new PkiExtendedParamters {Name = CertificateAuthorityName, PkiParamterDataType = PkiParamDataType.String},
+                    new PkiExtendedParamters {Name = TemplateName, PkiParamterDataType = PkiParamDataType.String}
+                };
+            }
+        }
+
+        /// <summary>
+        /// Represents authentication type required for RA client
+        /// </summary>
+        public AuthenticationType PKIAuthenticationType
+        {
+            get
+            {
+                // The RA client must authenticate with a client certificate for this provider.
+                return AuthenticationType.ClientCertificate;
+            }
+        }
+
+        /// <summary>
+        /// Represents pki provider name
+        /// </summary>
+        public string PkiProviderName
+        {
+            get { return ProviderName; }
+        }
+
+        /// <summary>
+        /// Ecncapsulates whether Microsoft Enterprise provider can generate CSR
+        /// </summary>
+        public bool CanGenerateCsr
+        {
+            // The CSR must be supplied by the caller; this provider only submits it.
+            get { return false; }
+        }
+
+        #endregion IPKIProviderInfo implementation
+
+        #region IPKIProvider implementation
+
+        /// <summary>
+        /// Enroll method takes the Certificate enroll data and fetches the Certificate from Microsoft Enterprise PKI CA.
+        /// </summary>
+        /// <param name="certificateEnrollData">Encapsulates certificate data required for enrollment</param>
+        /// <returns>Certificate enroll result encapsulates the certificate which is fetched from the CA</returns>
+        public CertificateEnrollResult Enroll(CertificateEnrollData certificateEnrollData)
+        {
+            // False makes the base require TemplateName and send it as the CertificateTemplate
+            // attribute.
+            bool isMicrosoftSA = false;
+            // The logger is handed over on every call, so Initialize must be called first or
+            // logging in the base fails on a null logger.
+            objMicrosoftPKICertificateBase.Initialize(Logger);
+            try
+            {
+                CertificateEnrollResult objCertificateEnrollResult;
+                // Null enroll data is rejected here, before the base dereferences it.
+                if (certificateEnrollData != null)
+                {
+                    objMicrosoftPKICertificateBase.EnrollCertificate(certificateEnrollData, isMicrosoftSA, out objCertificateEnrollResult);
+                }
+                else
+                {
+                    Logger.Error("Empty Certificate Enroll Data and Certicate signing request failed");
+                    throw new ParametersNotAvalibleException("Certificate Enroll Data shouldn't be empty");
+                }
+                return objCertificateEnrollResult;
+            }
+            catch (ParametersNotAvalibleException exception)
+            {
+                Logger.Error("Requested parameters are unavailable, Exception = " + exception);
+                throw new ParametersNotAvalibleException("Requested parameters are unavailable, Exception = " + exception);
+            }
+            catch (ServerUnavailableException e)
+            {
+                Logger.Error("Failure in Connecting to the Certificate Server, Server Unavailable" + e);
+                throw new ServerUnavailableException("Failure in Connecting to the Certificate Server, Server Unavailable", e);
+            }
+            catch (Exception e)
+            {
+                Logger.Error("Failure in fetching the Certificate" + e);
+                throw new CertificateEnrollFaultException("Failure in fetching the Certificate", e);
+            }
+        }
+
+        /// <summary>
+        /// Logger
+        /// </summary>
+        /// <param name="logger"></param>
+        public void Initialize(ILog logger)
+        {
+            this.Logger = logger;
+        }
+
+        #endregion IPKIProvider implementation
+
+    }
+}
