@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
-using HPCMMicrosoftPKI;
 using IXVEVO.HPCM.Contract;
 using IXVEVO.HPCM.Contract.Exception;
 using log4net;
