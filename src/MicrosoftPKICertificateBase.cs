@@ -109,13 +109,20 @@ namespace HPCMMicrosoftPKI
             if (disposition == CR_DISP_ISSUED)
             {
                 certificate = objRequest.GetCertificate(certFormat);
-                // The request id is read only when issued or pending; for any other disposition it
-                // stays 0 and the certificate stays empty.
+                // The request id is read only when issued or pending; any other disposition throws
+                // with the CA's message and last status.
                 requestId = objRequest.GetRequestId();
             }
             else if (CR_DISP_UNDER_SUBMISSION == disposition)
             {
                 requestId = objRequest.GetRequestId();
+            }
+            else
+            {
+                string message;
+                int errCode = objRequest.GetLastStatus();
+                message = objRequest.GetDispositionMessage();
+                throw new SubmissionFailureException("The certificate request submission failed: " + message + ", Last status: " + errCode.ToString());
             }
 
             return disposition;
@@ -135,7 +142,7 @@ namespace HPCMMicrosoftPKI
             try
             {
                 // Error code -2147023174 (0x800706BA) is the RPC server unavailable status; other
-                // COM errors are swallowed and the method returns false with an empty certificate.
+                // COM errors are rethrown to the caller unchanged.
                 disposition = CheckPendingCertRequest(requestId, certificateServer, CA_EXCHANGE_CERTIFICATE, out signedCertificateString);
             }
             catch (COMException exp)
@@ -144,6 +151,7 @@ namespace HPCMMicrosoftPKI
                 {
                     throw new ServerUnavailableException("The certificate server is unavailable: [" + certificateServer + "] This could be because that certificate server name is not a valid computer name or it cannot be accessed.", exp);
                 }
+                throw;
             }
             catch (ArgumentException argExp)
             {
@@ -151,7 +159,7 @@ namespace HPCMMicrosoftPKI
             }
 
             // Pending, denied and incomplete results throw inside CheckPendingCertRequest, so
-            // false here comes from a pending request or a swallowed COM error.
+            // false here comes from a pending request.
             return (disposition == CR_DISP_ISSUED);
 
         }

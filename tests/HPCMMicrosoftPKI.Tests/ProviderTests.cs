@@ -39,7 +39,7 @@ namespace HPCMMicrosoftPKI.Tests
         }
 
         [Fact]
-        public void EnterpriseIssuesAtOnceWithTheTemplate()
+        public void EnterpriseIssuesAtOnceWithAListedTemplateOnly()
         {
             File.WriteAllText(Path.Combine(caFolder, "templates"), "User\nWebServer\n");
             MicrosoftEnterprisePKI provider = Provider(new MicrosoftEnterprisePKI());
@@ -48,6 +48,9 @@ namespace HPCMMicrosoftPKI.Tests
 
             Assert.Equal(EnrollmentStatus.Success, result.Status);
             AssertIssued(result);
+
+            CertificateEnrollFaultException fault = Assert.Throws<CertificateEnrollFaultException>(() => provider.Enroll(EnrollData(provider, Csr, "localhost", caName, "Code Signing")));
+            Assert.IsType<SubmissionFailureException>(fault.InnerException);
         }
 
         [Fact]
