@@ -103,8 +103,8 @@ namespace HPCMMicrosoftPKI
             NETcertcli.CCertRequest objRequest = new NETcertcli.CCertRequestClass();
             requestId = 0;
             certificate = string.Empty;
-            // The request encoding is left for Certificate Services to detect. The certFormat
-            // values passed in are the CA_* constants, and both callers pass 1.
+            // The request encoding is left for Certificate Services to detect; certFormat is the
+            // CR_OUT_* form of the certificate returned.
             int disposition = objRequest.Submit(CR_IN_ENCODEANY, request, attribute, certificateServer);
             if (disposition == CR_DISP_ISSUED)
             {
@@ -143,7 +143,7 @@ namespace HPCMMicrosoftPKI
             {
                 // Error code -2147023174 (0x800706BA) is the RPC server unavailable status; other
                 // COM errors are rethrown to the caller unchanged.
-                disposition = CheckPendingCertRequest(requestId, certificateServer, CA_EXCHANGE_CERTIFICATE, out signedCertificateString);
+                disposition = CheckPendingCertRequest(requestId, certificateServer, CR_OUT_BASE64, out signedCertificateString);
             }
             catch (COMException exp)
             {
@@ -231,12 +231,12 @@ namespace HPCMMicrosoftPKI
                 // Null template means standalone: no attribute is sent. For enterprise, spaces are
                 // removed so a display name such as "Web Server" is sent as "WebServer".
                 if (templateName == null) {
-                    disposition = SubmitCertRequestAndGetCertificate(csr, certificateServer, CA_EXCHANGE_CERTIFICATE, null, out signedCertificate, out requestId);
+                    disposition = SubmitCertRequestAndGetCertificate(csr, certificateServer, CR_OUT_BASE64, null, out signedCertificate, out requestId);
                 }
                 else {
                     templateName = templateName.Replace(" ", "");
                     string attribute = "CertificateTemplate:" + templateName;
-                    disposition = SubmitCertRequestAndGetCertificate(csr, certificateServer, CA_EXCHANGE_CERTIFICATE, attribute, out signedCertificate, out requestId);
+                    disposition = SubmitCertRequestAndGetCertificate(csr, certificateServer, CR_OUT_BASE64, attribute, out signedCertificate, out requestId);
                 }
             }
             catch (System.Runtime.InteropServices.COMException exp)
