@@ -19,7 +19,7 @@ namespace HPCMMicrosoftPKI
         private const int CR_OUT_CHAIN = 0x100; // bit will cause full chain to be built
         private const int CA_SIGNATURE_CERTIFICATE = 0;        // Signature Certificate
         private const int CA_EXCHANGE_CERTIFICATE = 1;        // Key Exch Certificate
-           #region From Certbcli.h
+        #region From Certbcli.h
 
         // Disposition values returned by GetDisposition():
 
@@ -239,7 +239,7 @@ namespace HPCMMicrosoftPKI
                     disposition = SubmitCertRequestAndGetCertificate(csr, certificateServer, CR_OUT_BASE64, attribute, out signedCertificate, out requestId);
                 }
             }
-            catch (System.Runtime.InteropServices.COMException exp)
+            catch (COMException exp)
             {
                 if (exp.ErrorCode == -2147023174)
                 {
@@ -310,7 +310,6 @@ namespace HPCMMicrosoftPKI
             // Certificate Services expects the config string as "server\CA name", e.g. "ca01" and
             // "Corp CA" give "ca01\Corp CA".
             string certificateServer = certificateAuthorityServer + "\\" + certificateAuthorityName;
-            string signedCertificate = "";
             string requestIdStringTemp = "";
             certificateEnrollData.ExtendedParams.TryGetValue(CertificateRequestId, out requestIdStringTemp);
             // The result starts as Failed and becomes Success or Pending only after the CA call
